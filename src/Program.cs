@@ -97,8 +97,8 @@ namespace check_AD
                 timer.Enabled = true;
 
                 // The quiet switch makes the tool print only failures, so any non-empty output
-                // below is treated as a failure; a non-zero process exit alone only raises
-                // ReturnCode to WARNING, which is never used for the exit status.
+                // below is treated as a failure; a non-zero process exit alone raises ReturnCode
+                // to WARNING, which the no-output branch reports.
                 string result = callDCdiag(path, " /skip:systemlog /q");
                 // Line breaks are flattened so the text stays on a single output line.
                 result = result.Replace("\r\n", " - ");
@@ -108,7 +108,7 @@ namespace check_AD
                 if (result.Length > 0)
                     ExitToNagios(CRITICAL, "DCDiag found errors, please check your AD!");
                 else
-                    ExitToNagios(OK, "DCDiag found no errors - AD health looks fine.");
+                    ExitToNagios(ReturnCode, "DCDiag found no errors - AD health looks fine.");
 
             }
             catch (Exception e)
