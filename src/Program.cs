@@ -124,8 +124,8 @@ namespace check_AD
             try {
 
                 // A folder path gets the executable name appended, so "path=C:\Windows\System32"
-                // and the full file path both work.
-                if (!path.EndsWith("\\dcdiag.exe"))
+                // and the full file path, in any letter case, both work.
+                if (!path.ToLower().EndsWith("\\dcdiag.exe"))
                     path = path + "\\dcdiag.exe";
 
                 // ExitToNagios ends the process, so Process.Start is never reached for a missing
