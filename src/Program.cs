@@ -124,7 +124,7 @@ namespace check_AD
             try {
 
                 // A folder path gets the executable name appended, so "path=C:\Windows\System32"
-                // and the full file path, in any letter case, both work.
+                // and the full file path both work.
                 if (!path.ToLower().EndsWith("\\dcdiag.exe"))
                     path = path + "\\dcdiag.exe";
 
