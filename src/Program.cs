@@ -83,7 +83,7 @@ namespace check_AD
                     if (param.ToLower().StartsWith("help"))
                         PrintHelp();
                     // Unlike the other keywords, timeout needs the '=' to match.
-                    if (param.ToLower().StartsWith("timeout"+"="))
+                    if (param.ToLower().StartsWith("timeout="))
                         timeout = Conversions.ToInteger(param.Split('=')[1]);
                 }
 
@@ -213,7 +213,7 @@ namespace check_AD
         public static void PrintUsage()
         {
             Console.WriteLine();
-            Console.WriteLine("check_ad path=<Fullpath>" + "\r\n");
+            Console.WriteLine("check_ad path=<Fullpath>\r\n");
             Console.WriteLine("Copyright (C) 2009-" + Conversions.ToString(DateTime.Now.Year) + " Sample Monitoring Ltd");
             Console.WriteLine("Report Bugs to:development@plugin-vendor.example");
             ExitToNagios(UNKNOWN, null);
