@@ -191,11 +191,11 @@ namespace check_AD
         public static void PrintHelp()
         {
             Console.WriteLine();
-            Console.WriteLine("check_ad - Version 2.0");
-            Console.WriteLine("Copyright (C) 2009-" + Conversions.ToString(DateTime.Now.Year) + " Sample Monitoring Ltd");
-            Console.WriteLine("Report Bugs to:development@plugin-vendor.example");
+            Console.WriteLine(PROGRAMNAME + " - " + VERSION);
+            Console.WriteLine("Copyright (C) 2009-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            Console.WriteLine("Report Bugs to:" + EMAIL);
             Console.WriteLine();
-            Console.WriteLine("check_ad plugin for Nagios. Checks Active Directory's health state");
+            Console.WriteLine(PROGRAMNAME + " plugin for Nagios. Checks Active Directory's health state");
             Console.WriteLine();
             Console.WriteLine("Usage:");
             Console.WriteLine("     path     - Full Path to dcdiag (default: C:\\Windows\\SysWOW64\\dcdiag.exe)");
@@ -213,9 +213,9 @@ namespace check_AD
         public static void PrintUsage()
         {
             Console.WriteLine();
-            Console.WriteLine("check_ad path=<Fullpath>\r\n");
-            Console.WriteLine("Copyright (C) 2009-" + Conversions.ToString(DateTime.Now.Year) + " Sample Monitoring Ltd");
-            Console.WriteLine("Report Bugs to:development@plugin-vendor.example");
+            Console.WriteLine(PROGRAMNAME + " path=<Fullpath>\r\n");
+            Console.WriteLine("Copyright (C) 2009-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            Console.WriteLine("Report Bugs to:" + EMAIL);
             ExitToNagios(UNKNOWN, null);
         }
 
@@ -225,9 +225,9 @@ namespace check_AD
         public static void PrintVersion()
         {
             Console.WriteLine();
-            Console.WriteLine("check_ad - Version 2.0");
-            Console.WriteLine("Copyright (C) 2009-" + Conversions.ToString(DateTime.Now.Year) + " Sample Monitoring Ltd");
-            Console.WriteLine("Report Bugs to:development@plugin-vendor.example");
+            Console.WriteLine(PROGRAMNAME + " - " + VERSION);
+            Console.WriteLine("Copyright (C) 2009-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            Console.WriteLine("Report Bugs to:" + EMAIL);
             ExitToNagios(UNKNOWN, null);
         }
     }
